@@ -43,10 +43,13 @@ namespace UacConsoleServer.Tests
                 RedirectStandardError = true
             });
 
+        // Mono's socket for net.pipe://localhost/UacStarter_<pid>, there while the service serves.
+        static string Socket(string pid) => Path.Combine(Path.GetTempPath(), "CoreFxPipe_UacStarter_" + pid);
+
         // True once the endpoint's socket is there while the server runs, false if the server ends without it.
         static bool OpensEndpoint(Process server, string pid)
         {
-            while (!File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_UacStarter_" + pid)))
+            while (!File.Exists(Socket(pid)))
                 if (server.WaitForExit(50))
                     return false;
             return true;
@@ -80,7 +83,7 @@ namespace UacConsoleServer.Tests
                 Assert.True(OpensEndpoint(server, pid));
                 server.Kill();
                 server.WaitForExit();
-                File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_UacStarter_" + pid));
+                File.Delete(Socket(pid));
             }
         }
 
